@@ -1,0 +1,37 @@
+/*
+ * Returns whether B is down for one hand, locking each hand to either the controller's _bButton
+ * field or GetBButton(). Both hands share one probe timer, so a probe for one hand also delays the
+ * other's.
+ */
+using Il2Cpp = Il2CppSLZ.Marrow;
+
+namespace QuestRagdoll;
+
+// Reads B either from the controller field or from GetBButton(). Each hand locks
+// to whichever source first reports a press. Until then, the method is probed at
+// most every 50 ms while the field stays up.
+internal sealed class ButtonReader
+{
+    private Source left, right;
+    private double nextProbe;
+
+    internal bool Down(Il2Cpp.BaseController controller, bool isRight, double now)
+    {
+        bool field = controller._bButton;
+        Source current = isRight ? right : left;
+        if (current == Source.Field) return field;
+        if (current == Source.Method) return controller.GetBButton();
+
+        if (!field && now < nextProbe) return false;
+        nextProbe = now + 0.05;
+
+        if (!field && !controller.GetBButton()) return false;
+        // When both report a press the field wins, so a hand locks to the method only when the
+        // field read false and GetBButton() returned true.
+        current = field ? Source.Field : Source.Method;
+        if (isRight) right = current; else left = current;
+        return true;
+    }
+
+    private enum Source { Unproven, Field, Method }
+}
