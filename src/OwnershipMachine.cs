@@ -128,3 +128,6 @@ internal struct OwnershipMachine
     }
 
 }
+
+// Who holds the rig's limp state.
+internal enum Authority { None, Own, External }

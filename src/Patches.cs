@@ -121,3 +121,6 @@ internal static class Patches
 
     internal static void Forget() => lastGun = null;
 }
+
+// Which hooked rig call was observed.
+internal enum ForeignCall { Ragdoll, Wake, Shutdown, TurnOn }

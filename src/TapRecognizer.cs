@@ -83,3 +83,6 @@ internal struct TapRecognizer
         return false;
     }
 }
+
+// Which B gesture triggers the ragdoll, set by the Binding preference.
+internal enum TriggerBinding { Disabled, DoubleTapB, HoldB }
