@@ -68,7 +68,13 @@ internal sealed class QuestRagdollMod : MelonMod
             Rig = null;
             Patches.Forget();
         }
-        Rig ??= LocalRig.TryBind();
+        if (Rig == null)
+        {
+            // A new rig's velocities have no history with the old one's.
+            Rig = LocalRig.TryBind();
+            fall.Reset();
+            impact.Reset();
+        }
         if (Rig == null || !Rig.ControllersAlive) return;
 
         bool menuOpen = TimeManager._isPaused;

@@ -51,5 +51,15 @@ internal static class Play
         foreach (Rigidbody body in player.physicsRig.selfRbs) body.velocity = velocity;
     }
 
+    // Falling from the current velocity under gravity, as the game's physics would accelerate it.
+    internal static void Fall(RigManager player, double seconds)
+    {
+        for (int i = (int)(seconds / Loader.FixedStep); i > 0; i--)
+        {
+            foreach (Rigidbody body in player.physicsRig.selfRbs) body.velocity.y -= 9.81f * Loader.FixedStep;
+            Loader.Frame();
+        }
+    }
+
     internal static bool Limp(RigManager player) => player.physicsRig.shutdown || !player.physicsRig._ballLocoEnabled;
 }
