@@ -76,8 +76,8 @@ namespace StandIn
         }
 
         // A box of the given size, centred at 'center', for Physics.Raycast and CheckCapsule.
-        public static void AddBox(Vector3 center, Vector3 size, string layer = "Static", Quaternion? rotation = null, bool trigger = false)
-            => Physics.boxes.Add(new Physics.Box(center, size * 0.5f, rotation ?? Quaternion.identity, LayerMask.NameToLayer(layer), trigger));
+        public static void AddBox(Vector3 center, Vector3 size, string layer = "Static", Quaternion? rotation = null)
+            => Physics.boxes.Add(new Physics.Box(center, size * 0.5f, rotation ?? Quaternion.identity, LayerMask.NameToLayer(layer)));
 
         public static void ClearBoxes() => Physics.boxes.Clear();
 

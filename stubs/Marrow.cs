@@ -23,7 +23,7 @@ namespace Il2CppSLZ.Marrow
 
     public sealed class RigManager : MonoBehaviour
     {
-        public enum BodyState { OnFoot, Mounted }
+        public enum BodyState { OnFoot }
 
         public BodyState _bodyState;
         public Avatar avatar;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for UnityEngine.Physics, which these machines do not have: a ray cast and a capsule
  * check against the boxes that the host places (Game.AddBox), each box turned by a rotation and set
- * on one layer; trigger boxes are skipped when the query ignores triggers.
+ * on one layer. No box is a trigger, so the trigger query changes nothing.
  */
 using System;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ namespace UnityEngine;
 
 public static class Physics
 {
-    internal sealed record Box(Vector3 Center, Vector3 Half, Quaternion Rotation, int Layer, bool Trigger);
+    internal sealed record Box(Vector3 Center, Vector3 Half, Quaternion Rotation, int Layer);
 
     internal static readonly List<Box> boxes = new();
 
@@ -21,7 +21,7 @@ public static class Physics
     {
         hit = default;
         hit.distance = float.PositiveInfinity;
-        foreach (Box box in Query(layerMask, query))
+        foreach (Box box in Query(layerMask))
         {
             Quaternion back = Quaternion.Inverse(box.Rotation);
             Vector3 o = back * (origin - box.Center), d = back * direction;
@@ -48,7 +48,7 @@ public static class Physics
     // box is convex along the segment, so a ternary search finds its least value.
     public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction query)
     {
-        foreach (Box box in Query(layerMask, query))
+        foreach (Box box in Query(layerMask))
         {
             float lo = 0f, hi = 1f;
             for (int i = 0; i < 60; i++)
@@ -61,11 +61,10 @@ public static class Physics
         return false;
     }
 
-    private static IEnumerable<Box> Query(int layerMask, QueryTriggerInteraction query)
+    private static IEnumerable<Box> Query(int layerMask)
     {
         foreach (Box box in boxes)
-            if ((layerMask & 1 << box.Layer) != 0 && !(box.Trigger && query == QueryTriggerInteraction.Ignore))
-                yield return box;
+            if ((layerMask & 1 << box.Layer) != 0) yield return box;
     }
 
     private static float Distance(Box box, Vector3 point)

@@ -161,7 +161,7 @@ public struct LayerMask
     public static int NameToLayer(string name) => Array.IndexOf(names, name);
 }
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum QueryTriggerInteraction { Ignore }
 
 public struct RaycastHit
 {
