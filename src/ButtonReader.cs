@@ -1,6 +1,6 @@
 /*
  * Returns whether B is down for one hand, locking each hand to either the controller's _bButton
- * field or GetBButton(). Both hands share one probe timer, so a probe for one hand also delays the
+ * field or GetBButton(). Each hand has its own probe timer, so a probe for one hand never delays the
  * other's.
  */
 using Il2Cpp = Il2CppSLZ.Marrow;
@@ -13,7 +13,7 @@ namespace QuestRagdoll;
 internal sealed class ButtonReader
 {
     private Source left, right;
-    private double nextProbe;
+    private readonly double[] nextProbe = new double[2];
 
     internal bool Down(Il2Cpp.BaseController controller, bool isRight, double now)
     {
@@ -22,8 +22,8 @@ internal sealed class ButtonReader
         if (current == Source.Field) return field;
         if (current == Source.Method) return controller.GetBButton();
 
-        if (!field && now < nextProbe) return false;
-        nextProbe = now + 0.05;
+        if (!field && now < nextProbe[isRight ? 1 : 0]) return false;
+        nextProbe[isRight ? 1 : 0] = now + 0.05;
 
         if (!field && !controller.GetBButton()) return false;
         // When both report a press the field wins, so a hand locks to the method only when the

@@ -333,10 +333,11 @@ internal sealed partial class LocalRig
     }
 
     // Ramps the knee spring back up over RiseSeconds, restoring the authored
-    // drive afterwards.
+    // drive afterwards. A ramp still running is stopped first, so its lowered spring is not taken
+    // as the authored one.
     internal void StartRise()
     {
-        rising = driveWritten = false;
+        StopRise();
         // No ramp runs when the joint is gone, its y motion is locked, or the authored spring is
         // zero or non-finite.
         if (!Live(kneeJoint) || kneeJoint.yMotion == ConfigurableJointMotion.Locked) return;

@@ -123,6 +123,11 @@ public class Jobs
 
         DoubleTap(player.controllerRig.rightController);
         Assert.False(Limp(player));
+        // Ragdolled again while the knee still ramps: the takeover ramps back to the authored 1000.
+        player.physicsRig.RagdollRig();
+        DoubleTap(player.controllerRig.rightController);
+        Loader.Run(0.5);
+        Assert.Equal(1000f, player.physicsRig.kneePelvisJoint.yDrive.positionSpring);
 
         // The game wakes the legs of our ragdoll; our shutdown alone holds the torso, so it is turned on.
         DoubleTap(player.controllerRig.rightController);

@@ -58,14 +58,16 @@ public class Rules
     }
 
     [Fact]
-    public void ButtonReaderProbesBothHandsOnOneTimer()
+    public void ButtonReaderProbesEachHandOnItsOwnTimer()
     {
         var reader = new ButtonReader();
         BaseController left = Controller(), right = Controller();
         right.reportedB = true;
         Assert.False(reader.Down(left, false, 1.00));   // probes GetBButton(): nothing
-        Assert.False(reader.Down(right, true, 1.02));   // within 0.05 s of that probe
-        Assert.True(reader.Down(right, true, 1.06));
+        Assert.True(reader.Down(right, true, 1.00));    // not held back by the left probe
+        left.reportedB = true;
+        Assert.False(reader.Down(left, false, 1.02));   // within 0.05 s of its probe
+        Assert.True(reader.Down(left, false, 1.06));
     }
 
     // Steps of 0.05 s; the step 'slowAt' descends at only 0.5 m/s.
