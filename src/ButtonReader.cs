@@ -22,8 +22,9 @@ internal sealed class ButtonReader
         if (current == Source.Field) return field;
         if (current == Source.Method) return controller.GetBButton();
 
-        if (!field && now < nextProbe[isRight ? 1 : 0]) return false;
-        nextProbe[isRight ? 1 : 0] = now + 0.05;
+        ref double next = ref nextProbe[isRight ? 1 : 0];
+        if (!field && now < next) return false;
+        next = now + 0.05;
 
         if (!field && !controller.GetBButton()) return false;
         // When both report a press the field wins, so a hand locks to the method only when the
