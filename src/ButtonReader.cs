@@ -3,7 +3,7 @@
  * field or GetBButton(). Each hand has its own probe timer, so a probe for one hand never delays the
  * other's.
  */
-using Il2Cpp = Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow;
 
 namespace QuestRagdoll;
 
@@ -15,7 +15,7 @@ internal sealed class ButtonReader
     private Source left, right;
     private readonly double[] nextProbe = new double[2];
 
-    internal bool Down(Il2Cpp.BaseController controller, bool isRight, double now)
+    internal bool Down(BaseController controller, bool isRight, double now)
     {
         bool field = controller._bButton;
         Source current = isRight ? right : left;

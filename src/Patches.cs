@@ -11,7 +11,6 @@ using UnityEngine;
 using MelonLoader;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.VRMK;
-using Il2Cpp = Il2CppSLZ.Marrow;
 
 namespace QuestRagdoll;
 
