@@ -57,26 +57,27 @@ internal struct ImpactTracker
         // The newest pose is compared with the oldest stored pose.
         if (filled == 3)
         {
-            Vec3 cur = pelvis - p0;
-            Vec3 chs = chest - c0;
-            float rate = cur.Length;                // pelvis travel
+            Vec3 pelvisTravel = pelvis - p0;
+            Vec3 chestTravel = chest - c0;
+            float distance = pelvisTravel.Length;
 
-            if (rate > 0.01f)
+            if (distance > 0.01f)
             {
                 // The chest travel projected onto the pelvis direction; it is negative when the
                 // chest moved against the pelvis, and Min keeps it from exceeding the pelvis
                 // travel.
-                float drop = MathF.Min(rate, Vec3.Dot(chs, cur) / rate);
+                float chestAlong = MathF.Min(distance, Vec3.Dot(chestTravel, pelvisTravel) / distance);
 
-                bool landing = grounded && cur.Y > 0.8f * rate;
+                bool landing = grounded && pelvisTravel.Y > 0.8f * distance;
                 // Higher sensitivity lowers the needed contact speed, e.g. 1.5 needs 2; at
                 // sensitivity 0 the bound is infinite, so only damage corroborates.
                 bool contact = damaged || contactSpeed >= ContactSpeed / sensitivity;
-                float armed = landing ? LandingDelta
-                            : contact ? CorroboratedDelta : FreeDelta;
-                // E.g. drop 4 at sensitivity 1 gives 4/5 = 0.8 with contact and 4/8 = 0.5 without.
-                load = drop * sensitivity / armed;
-                push = cur;
+                float divisor = landing ? LandingDelta
+                              : contact ? CorroboratedDelta : FreeDelta;
+                // E.g. chestAlong 4 at sensitivity 1 gives 4/5 = 0.8 with contact and 4/8 = 0.5
+                // without.
+                load = chestAlong * sensitivity / divisor;
+                push = pelvisTravel;
             }
         }
 
